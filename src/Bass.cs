@@ -44,7 +44,12 @@ namespace RadioGo
         public const int BASS_CTYPE_STREAM_AAC = 0x10b00;      // raw AAC
         public const int BASS_CTYPE_STREAM_MP4 = 0x10b01;      // AAC / HE-AAC in an MP4 / M4A file
 
+        public const int BASSVERSION = 0x204;                  // 2.4
+        public const int BASS_ERROR_FILEOPEN = 2;              // the link could not be opened
         public const int BASS_ERROR_ALREADY = 14;              // device already initialised
+        public const int BASS_ERROR_NONET = 32;                // no internet connection
+        public const int BASS_ERROR_TIMEOUT = 40;              // no answer in time
+        public const int BASS_ERROR_FILEFORM = 41;             // not a format BASS can play
 
         [DllImport(Dll)] public static extern int BASS_GetVersion();
         [DllImport(Dll)] public static extern bool BASS_Init(int device, int freq, int flags, IntPtr win, IntPtr clsid);

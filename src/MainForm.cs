@@ -361,6 +361,7 @@ namespace RadioGo
 
             // An address from the settings replaces the catalog address before the cache is read.
             if (cfg.CatalogUrl.Length > 0) Catalog.Url = cfg.CatalogUrl;
+            if (cfg.ApiUrl.Length > 0) Online.Base = cfg.ApiUrl;
             Catalog.LoadCache();
             if (Catalog.NeedsRefresh) RefreshCatalog();
 

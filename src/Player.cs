@@ -70,10 +70,10 @@ namespace RadioGo
 
             // Timeouts are in milliseconds: 15 s to connect, and 20 s without data before the
             // stream counts as stalled.
-            Bass.BASS_SetConfig((int)Bass.BASSConfig.BASS_CONFIG_NET_TIMEOUT, 15000);
-            Bass.BASS_SetConfig((int)Bass.BASSConfig.BASS_CONFIG_NET_READTIMEOUT, 20000);
-            Bass.BASS_SetConfig((int)Bass.BASSConfig.BASS_CONFIG_NET_PLAYLIST, 1);   // let BASS follow .pls and .m3u links
-            Bass.BASS_SetConfigPtr((int)Bass.BASSConfig.BASS_CONFIG_NET_AGENT, Program.UserAgent);
+            Bass.BASS_SetConfig(Bass.BASS_CONFIG_NET_TIMEOUT, 15000);
+            Bass.BASS_SetConfig(Bass.BASS_CONFIG_NET_READTIMEOUT, 20000);
+            Bass.BASS_SetConfig(Bass.BASS_CONFIG_NET_PLAYLIST, 1);   // let BASS follow .pls and .m3u links
+            Bass.BASS_SetConfigPtr(Bass.BASS_CONFIG_NET_AGENT, Program.UserAgent);
 
             int dev = DeviceIndex(cfg.Device);
             // BASS_ERROR_ALREADY means the device is already initialised, and it is treated as
@@ -94,7 +94,7 @@ namespace RadioGo
             // Add-on for AAC/M4A streams. The program works without it.
             string aac = Path.Combine(Storage.AppDir, "bass_aac.dll");
             if (File.Exists(aac))
-                Bass.BASS_PluginLoad(aac, (int)Bass.BASSFlag.BASS_UNICODE);
+                Bass.BASS_PluginLoad(aac, Bass.BASS_UNICODE);
 
             Ready = true;
             return true;
@@ -109,7 +109,7 @@ namespace RadioGo
             {
                 Bass.BASS_DEVICEINFO info;
                 if (!Bass.BASS_GetDeviceInfo(i, out info)) break;
-                if ((info.flags & (int)Bass.BASSDeviceInfo.BASS_DEVICE_ENABLED) == 0) continue;
+                if ((info.flags & Bass.BASS_DEVICE_ENABLED) == 0) continue;
                 string n = Bass.PtrToText(info.name);
                 // Duplicate names and the "Default" entry are left out, because DeviceIndex
                 // matches by name and returns the first hit.
@@ -129,7 +129,7 @@ namespace RadioGo
             {
                 Bass.BASS_DEVICEINFO info;
                 if (!Bass.BASS_GetDeviceInfo(i, out info)) break;
-                if ((info.flags & (int)Bass.BASSDeviceInfo.BASS_DEVICE_ENABLED) == 0) continue;
+                if ((info.flags & Bass.BASS_DEVICE_ENABLED) == 0) continue;
                 if (Bass.PtrToText(info.name) == name) return i;
             }
             return -1;    // not found - use the default
@@ -147,7 +147,7 @@ namespace RadioGo
                 {
                     Bass.BASS_DEVICEINFO info;
                     if (!Bass.BASS_GetDeviceInfo(i, out info)) break;
-                    if ((info.flags & (int)Bass.BASSDeviceInfo.BASS_DEVICE_DEFAULT) != 0) { dev = i; break; }
+                    if ((info.flags & Bass.BASS_DEVICE_DEFAULT) != 0) { dev = i; break; }
                 }
                 if (dev == -1) dev = 1;
             }
@@ -197,7 +197,7 @@ namespace RadioGo
             Task.Run(() =>
             {
                 int h = Bass.BASS_StreamCreateURL(url, 0,
-                    (int)Bass.BASSFlag.BASS_SAMPLE_FLOAT | (int)Bass.BASSFlag.BASS_UNICODE,
+                    Bass.BASS_SAMPLE_FLOAT | Bass.BASS_UNICODE,
                     downloadProc, new IntPtr(gen));
                 // BASS error codes are per thread, so the code must be read here and not in
                 // Opened.
@@ -238,23 +238,23 @@ namespace RadioGo
             LastError = "";
             // Both syncs carry the generation, so Dropped can ignore ones from a stream that has
             // since been replaced.
-            Bass.BASS_ChannelSetSync(h, (int)Bass.BASSSync.BASS_SYNC_END, 0, syncProc, new IntPtr(gen));
-            Bass.BASS_ChannelSetSync(h, (int)Bass.BASSSync.BASS_SYNC_DEV_FAIL, 0, syncProc, new IntPtr(gen));
+            Bass.BASS_ChannelSetSync(h, Bass.BASS_SYNC_END, 0, syncProc, new IntPtr(gen));
+            Bass.BASS_ChannelSetSync(h, Bass.BASS_SYNC_DEV_FAIL, 0, syncProc, new IntPtr(gen));
             ApplyEqualizer();
             // Balance is in percent, so -50 becomes a pan of -0.5.
-            Bass.BASS_ChannelSetAttribute(h, (int)Bass.BASSAttribute.BASS_ATTRIB_PAN, cfg.Balance / 100f);
+            Bass.BASS_ChannelSetAttribute(h, Bass.BASS_ATTRIB_PAN, cfg.Balance / 100f);
             float target = TargetVolume();
             // Fades in from silence to the target over 1.5 s. When the target is 0 (muted or
             // volume 0) there is nothing to slide to.
             if (cfg.Fade && target > 0)
             {
-                Bass.BASS_ChannelSetAttribute(h, (int)Bass.BASSAttribute.BASS_ATTRIB_VOL, 0);
+                Bass.BASS_ChannelSetAttribute(h, Bass.BASS_ATTRIB_VOL, 0);
                 Bass.BASS_ChannelPlay(h, false);
-                Bass.BASS_ChannelSlideAttribute(h, (int)Bass.BASSAttribute.BASS_ATTRIB_VOL, target, 1500);
+                Bass.BASS_ChannelSlideAttribute(h, Bass.BASS_ATTRIB_VOL, target, 1500);
             }
             else
             {
-                Bass.BASS_ChannelSetAttribute(h, (int)Bass.BASSAttribute.BASS_ATTRIB_VOL, target);
+                Bass.BASS_ChannelSetAttribute(h, Bass.BASS_ATTRIB_VOL, target);
                 Bass.BASS_ChannelPlay(h, false);
             }
             bool back = reconnectTries > 0;
@@ -286,7 +286,7 @@ namespace RadioGo
                 if (done != null) done();
                 return;
             }
-            Bass.BASS_ChannelSlideAttribute(stream, (int)Bass.BASSAttribute.BASS_ATTRIB_VOL, 0, ms);
+            Bass.BASS_ChannelSlideAttribute(stream, Bass.BASS_ATTRIB_VOL, 0, ms);
             // The timer fires 200 ms after the slide ends. For example, ms = 1000 stops at 1200
             // ms, when the volume is already 0.
             Timer t = new Timer { Interval = ms + 200 };
@@ -311,9 +311,9 @@ namespace RadioGo
             // Effect handles belong to the stream and go with it.
             eqLow = eqMid = 0;
             if (h == 0) return;
-            if (fade && Bass.BASS_ChannelIsActive(h) == (int)Bass.BASSActive.BASS_ACTIVE_PLAYING)
+            if (fade && Bass.BASS_ChannelIsActive(h) == Bass.BASS_ACTIVE_PLAYING)
             {
-                Bass.BASS_ChannelSlideAttribute(h, (int)Bass.BASSAttribute.BASS_ATTRIB_VOL, 0, 600);
+                Bass.BASS_ChannelSlideAttribute(h, Bass.BASS_ATTRIB_VOL, 0, 600);
                 // The free runs 100 ms after the 600 ms slide ends, on a thread-pool thread.
                 Task.Delay(700).ContinueWith(_ => Bass.BASS_StreamFree(h));
             }
@@ -405,13 +405,13 @@ namespace RadioGo
         public void ApplyVolume()
         {
             if (stream != 0)
-                Bass.BASS_ChannelSetAttribute(stream, (int)Bass.BASSAttribute.BASS_ATTRIB_VOL, TargetVolume());
+                Bass.BASS_ChannelSetAttribute(stream, Bass.BASS_ATTRIB_VOL, TargetVolume());
         }
 
         public void ApplyBalance()
         {
             if (stream != 0)
-                Bass.BASS_ChannelSetAttribute(stream, (int)Bass.BASSAttribute.BASS_ATTRIB_PAN, cfg.Balance / 100f);
+                Bass.BASS_ChannelSetAttribute(stream, Bass.BASS_ATTRIB_PAN, cfg.Balance / 100f);
         }
 
         public void ApplyEqualizer()
@@ -437,7 +437,7 @@ namespace RadioGo
 
         private int Band(float center, float width, float gain)
         {
-            int fx = Bass.BASS_ChannelSetFX(stream, (int)Bass.BASSFXType.BASS_FX_DX8_PARAMEQ, 0);
+            int fx = Bass.BASS_ChannelSetFX(stream, Bass.BASS_FX_DX8_PARAMEQ, 0);
             // 0 on failure, which is also the "no band" value that ApplyEqualizer checks.
             if (fx == 0) return 0;
             Bass.BASS_DX8_PARAMEQ p = new Bass.BASS_DX8_PARAMEQ { fCenter = center, fBandwidth = width, fGain = gain };

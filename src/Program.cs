@@ -14,9 +14,10 @@ namespace RadioGo
         [STAThread]
         static void Main(string[] args)
         {
-            // Only the first argument is used, and only when it starts with "radiogo:" in any
-            // case.
-            string link = (args.Length > 0 && args[0].StartsWith("radiogo:", StringComparison.OrdinalIgnoreCase))
+            // Only the first argument is used, and only when it is a radiogo: link or a
+            // prirara.org/radio-go/listen address, in any case.
+            string link = (args.Length > 0 && (args[0].StartsWith("radiogo:", StringComparison.OrdinalIgnoreCase)
+                        || args[0].IndexOf("prirara.org/radio-go/listen", StringComparison.OrdinalIgnoreCase) >= 0))
                         ? args[0] : null;
 
             bool created;

@@ -59,6 +59,9 @@ namespace RadioGo
         }
     }
 
+    // What a Group stands for. Country comes first: Catalog.Countries() leaves Kind unset.
+    internal enum GroupKind { Country, NearMe, NearCity, AllCountry, Province, AllProvince, City, Other }
+
     // One line in a list: a country, a city, or Near me.
     internal class Group
     {
