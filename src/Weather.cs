@@ -19,7 +19,7 @@ namespace RadioGo
 
             public string ToLine()
             {
-                return Name.Replace("|", "/") + "|" + Lat.ToString("R", Inv) + "|" + Lon.ToString("R", Inv);
+                return Name.Replace("|", "/") + "|" + Lat.ToString("0.######", Inv) + "|" + Lon.ToString("0.######", Inv);
             }
 
             /// <summary>Null for an empty or broken line.</summary>
@@ -45,7 +45,7 @@ namespace RadioGo
         /// <summary>One sentence to speak, such as "Davao City: 31 degrees, partly cloudy, wind 12 kilometres an hour."</summary>
         public static string Now(Place p)
         {
-            var a = Online.Get("/weather?lat=" + p.Lat.ToString("R", Inv) + "&lon=" + p.Lon.ToString("R", Inv));
+            var a = Online.Get("/weather?lat=" + p.Lat.ToString("0.######", Inv) + "&lon=" + p.Lon.ToString("0.######", Inv));
             if (!a.Ok) throw new IOException(a.Message);
             string sky = a.Text("description").Trim();
             return p.Name + ": " + Whole(a, "temperature") + " degrees" + (sky.Length > 0 ? ", " + sky : "") +

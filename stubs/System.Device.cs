@@ -21,6 +21,15 @@ namespace System.Device.Location
         public double Latitude { get; private set; }
         public double Longitude { get; private set; }
         public bool IsUnknown { get { return double.IsNaN(Latitude) || double.IsNaN(Longitude); } }
+
+        public static bool operator ==(GeoCoordinate left, GeoCoordinate right)
+        {
+            if (ReferenceEquals(left, null) || ReferenceEquals(right, null)) return ReferenceEquals(left, right);
+            return left.Latitude.Equals(right.Latitude) && left.Longitude.Equals(right.Longitude);
+        }
+        public static bool operator !=(GeoCoordinate left, GeoCoordinate right) { return !(left == right); }
+        public override bool Equals(object obj) { return this == obj as GeoCoordinate; }
+        public override int GetHashCode() { return Latitude.GetHashCode() ^ Longitude.GetHashCode(); }
     }
 
     public class GeoPosition<T>

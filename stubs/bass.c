@@ -497,11 +497,11 @@ static int open_url(const char *start, char *final, int finalsize, DWORD *ctype,
     char url[2048], head[8192];
     snprintf(url, sizeof url, "%s", start);
     for (int hop = 0; hop < 8; hop++) {
-        char host[256], port[8] = "80", path[2048];
-        const char *p;
-        if (strncasecmp(url, "https://", 8) == 0) { *err = ERR_SSL; return -1; }   /* no TLS here */
-        if (strncasecmp(url, "http://", 7) != 0) { *err = ERR_FILEOPEN; return -1; }
-        p = url + 7;
+        char host[256], port[8], path[2048];
+        int tls = strncasecmp(url, "https://", 8) == 0;
+        if (!tls && strncasecmp(url, "http://", 7) != 0) { *err = ERR_FILEOPEN; return -1; }
+        const char *p = url + (tls ? 8 : 7);
+        snprintf(port, sizeof port, tls ? "443" : "80");
         size_t hl = strcspn(p, ":/?#");
         if (hl == 0 || hl >= sizeof host) { *err = ERR_FILEOPEN; return -1; }
         memcpy(host, p, hl);
@@ -512,6 +512,7 @@ static int open_url(const char *start, char *final, int finalsize, DWORD *ctype,
 
         int fd = dial(host, port, err);
         if (fd < 0) return -1;
+        if (tls) { close(fd); *err = ERR_SSL; return -1; }   /* this stand-in speaks no TLS */
         char req[3072];
         int rl = snprintf(req, sizeof req, "GET %s HTTP/1.0\r\nHost: %s%s%s\r\nUser-Agent: %s\r\nAccept: */*\r\nIcy-MetaData: 0\r\nConnection: close\r\n\r\n",
                           path, host, strcmp(port, "80") ? ":" : "", strcmp(port, "80") ? port : "", agent);
