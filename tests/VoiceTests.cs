@@ -44,7 +44,7 @@ namespace RadioGo.Tests
         Voice.IStations Lists(params Station[] favorites)
         {
             Catalog.Url = server.Url + "/radio/stations-places.txt";
-            if (!Catalog.Ready || !Catalog.HasPlaces) Assert.True(Catalog.Download());
+            Assert.True(Catalog.Download());
             var form = new MainForm();
             typeof(MainForm).GetField("favorites", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, new List<Station>(favorites));
             typeof(MainForm).GetField("history", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, new List<Station>());
