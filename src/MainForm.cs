@@ -484,6 +484,18 @@ namespace RadioGo
 
         // --- Keys ---------------------------------------------------------------------
 
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            // In the favorites list, Ctrl+Up and Ctrl+Down move a favorite, as ListKeyDown means
+            // them to, ahead of the volume shortcuts of the menu.
+            if (favList.Focused && (keyData == (Keys.Control | Keys.Up) || keyData == (Keys.Control | Keys.Down)))
+            {
+                MoveFavorite(keyData == (Keys.Control | Keys.Up) ? -1 : +1);
+                return true;
+            }
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
         private void ListKeyDown(object sender, KeyEventArgs e)
         {
             var list = (ListBox)sender;
