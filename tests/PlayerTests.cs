@@ -95,6 +95,16 @@ namespace RadioGo.Tests
         }
 
         [Fact]
+        public void TheOutputDevicesAreListedByNameAndTheChoiceIsKept()
+        {
+            var devices = Player.Devices();
+            Assert.Equal(3, devices.Count);
+            Assert.DoesNotContain("Default", devices);
+            player.SetDevice(devices[1]);
+            Assert.Equal(devices[1], cfg.Device);
+        }
+
+        [Fact]
         public void NothingPlayingIsNothingToRecord()
         {
             string message;
