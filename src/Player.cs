@@ -23,6 +23,7 @@ namespace RadioGo
         private FileStream recFile;
         private int reconnectTries;
         private Timer reconnectTimer;
+        private bool rising;                  // the station being opened fades in (the alarm)
 
         public Station Current { get; private set; }
         public bool Connecting { get; private set; }
@@ -170,6 +171,7 @@ namespace RadioGo
         {
             if (!Ready || s == null) return;
             StopReconnect();
+            rising = false;
             // A user Play starts with zero tries, so a failed connect reports an error instead of
             // retrying.
             reconnectTries = 0;
@@ -246,7 +248,9 @@ namespace RadioGo
             float target = TargetVolume();
             // Fades in from silence to the target over 1.5 s. When the target is 0 (muted or
             // volume 0) there is nothing to slide to.
-            if (cfg.Fade && target > 0)
+            bool fadeIn = cfg.Fade || rising;
+            rising = false;
+            if (fadeIn && target > 0)
             {
                 Bass.BASS_ChannelSetAttribute(h, Bass.BASS_ATTRIB_VOL, 0);
                 Bass.BASS_ChannelPlay(h, false);
@@ -296,10 +300,9 @@ namespace RadioGo
 
         public void PlayRising(Station s)
         {
-            bool old = cfg.Fade;
-            cfg.Fade = true;
             Play(s);
-            cfg.Fade = old;
+            // Opened runs once the station answers, and then fades in whatever the Fade setting.
+            rising = true;
         }
 
         private void FreeStream(bool fade)

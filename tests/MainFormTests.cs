@@ -16,13 +16,14 @@ namespace RadioGo.Tests
     {
         readonly StubServer server;
         readonly TempApp app = new TempApp();
-        readonly string speech = Path.GetTempFileName();
+        readonly string speech = Path.GetTempFileName(), bass = Path.GetTempFileName();
         readonly MainForm form;
 
         public MainFormTests(StubServer server)
         {
             this.server = server;
             Environment.SetEnvironmentVariable("NVDA_LOG", speech);
+            Environment.SetEnvironmentVariable("BASS_LOG", bass);
             var news = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(new WebClient().DownloadString(server.Api + "/announcement"));
             File.WriteAllLines(Path.Combine(app.Dir, "settings.txt"), new[] {
                 "CatalogUrl=" + server.Url + "/radio/stations-places.txt", "ApiUrl=" + server.Api, "NewsSeen=" + news["id"], "Fade=False" });
@@ -37,6 +38,7 @@ namespace RadioGo.Tests
             form.Dispose();
             app.Dispose();
             File.Delete(speech);
+            File.Delete(bass);
         }
 
         T Get<T>(string name) { return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
@@ -179,6 +181,8 @@ namespace RadioGo.Tests
             Call("Tick");
             Assert.True(Ui.Until(() => Player.Playing));
             Assert.Equal("Wake Up FM", Player.Current.Name);
+            // It starts low and rises, though fading is off in the settings.
+            Assert.EndsWith("slides to 0.80 in 1500 ms", File.ReadAllLines(bass).Last(l => l.StartsWith("volume")));
             Assert.False(Settings.Load().AlarmOn);
             Assert.Equal(now.ToString("yyyy-MM-dd"), Cfg.AlarmLastDay);
         }
