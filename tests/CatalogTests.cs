@@ -50,6 +50,11 @@ namespace RadioGo.Tests
                 Assert.Equal(city.Count, stations.Count);
                 Assert.Contains(stations, s => s.Name == "Love Radio Davao");
 
+                var near = Catalog.Near(7.07, 125.61);
+                Assert.Equal(new[] { "Davao City", "Digos" }, near.Take(2).Select(g => g.City));
+                Assert.Equal(near.OrderBy(g => g.Km).Select(g => g.Km), near.Select(g => g.Km));
+                Assert.Equal(GroupKind.NearCity, near[0].Kind);
+
                 var canada = countries.First(g => g.Code == "CA");
                 Assert.Empty(Catalog.CountryMenu(canada));
                 Assert.Equal(canada.Count, Catalog.Stations(canada).Count);

@@ -79,6 +79,15 @@ namespace RadioGo.Tests
             Key("favList", Keys.Delete);
             Assert.Equal("Removed Alpha from favorites", Said);
             Assert.Equal(new[] { "Bravo", "Charlie" }, Storage.LoadStations(Storage.FavoritesFile).Select(s => s.Name));
+
+            // Ctrl+D on a station of another list adds it, and again removes it.
+            Call("GoTab", 3);
+            Call("FillStations", Get<ListBox>("historyList"), new List<Station> { S("Delta") }, true);
+            Call("ToggleFavorite");
+            Assert.Equal("Added Delta to favorites", Said);
+            Assert.Equal("Delta", Storage.LoadStations(Storage.FavoritesFile).Last().Name);
+            Call("ToggleFavorite");
+            Assert.Equal(2, Storage.LoadStations(Storage.FavoritesFile).Count);
         }
 
         [Fact]
