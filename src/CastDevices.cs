@@ -62,6 +62,7 @@ namespace RadioGo
         static List<CastDevice> FindCast(int ms)
         {
             List<CastDevice> found = new List<CastDevice>();
+            HashSet<string> seen = new HashSet<string>();   // address and port: a group answers from its owner's address
             try
             {
                 using (UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
@@ -83,7 +84,7 @@ namespace RadioGo
                         Mdns.CastInfo info = Mdns.ReadCast(answer);
                         if (info == null) continue;
                         IPAddress ip = info.Ip ?? from.Address;
-                        if (found.Any(d => d.Address == ip.ToString())) continue;
+                        if (!seen.Add(ip + ":" + info.Port)) continue;
                         found.Add(new Chromecast(ip, info.Port) { Name = info.Name.Length > 0 ? info.Name : ip.ToString() });
                     }
                 }
@@ -262,10 +263,15 @@ namespace RadioGo
             tcp = new TcpClient();
             var c = tcp.BeginConnect(ip, port, null, null);
             if (!c.AsyncWaitHandle.WaitOne(5000)) { tcp.Close(); tcp = null; throw new IOException(Name + " does not answer."); }
-            tcp.EndConnect(c);
-            // Cast devices use a self-signed certificate, so certificate enforcement is off.
-            ssl = new SslStream(tcp.GetStream(), false, (a, b, ch, e) => true);
-            ssl.AuthenticateAsClient(ip.ToString());
+            try
+            {
+                tcp.EndConnect(c);
+                // Cast devices use a self-signed certificate, so certificate enforcement is off.
+                SslStream s = new SslStream(tcp.GetStream(), false, (a, b, ch, e) => true);
+                s.AuthenticateAsClient(ip.ToString());
+                ssl = s;                                  // set only once connected, so a failure is tried again
+            }
+            catch (Exception) { tcp.Close(); tcp = null; throw; }
             new Thread(ReadLoop) { IsBackground = true, Name = "Cast reader" }.Start();
             Send(NsConnection, Them, "{\"type\":\"CONNECT\"}");
             ping = new Timer(_ => { try { Send(NsHeartbeat, Them, "{\"type\":\"PING\"}"); } catch (Exception) { } }, null, 5000, 5000);

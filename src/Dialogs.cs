@@ -61,7 +61,7 @@ namespace RadioGo
             foreach (int m in Options)
                 choices.Items.Add(m == 0 ? "Turn the sleep timer off" :
                                   m < 60 ? m + " minutes" :
-                                  (m / 60) + (m == 60 ? " hour" : " hours") + (m % 60 > 0 ? " " + m % 60 + " minutes" : ""));
+                                  (m / 60) + (m / 60 == 1 ? " hour" : " hours") + (m % 60 > 0 ? " " + m % 60 + " minutes" : ""));
             // Index 2 is 30 minutes, the default choice.
             choices.SelectedIndex = 2;
             choices.DoubleClick += (o, e) => Ok.PerformClick();

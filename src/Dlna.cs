@@ -53,9 +53,8 @@ namespace RadioGo
             if (device == null) return null;
 
             var dl = new Dlna { Name = device.Element(ns + "friendlyName")?.Value?.Trim() ?? "", Address = root.Host };
-            // Services come from the whole document, not only the chosen device, so the last match
-            // of each kind wins.
-            foreach (var service in doc.Descendants(ns + "service"))
+            // Services come from the chosen device's own list, not from devices inside it.
+            foreach (var service in device.Elements(ns + "serviceList").Elements(ns + "service"))
             {
                 string type = service.Element(ns + "serviceType")?.Value?.Trim() ?? "";
                 string ctrl = service.Element(ns + "controlURL")?.Value?.Trim() ?? "";

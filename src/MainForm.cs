@@ -1839,8 +1839,9 @@ namespace RadioGo
             // volume is kept.
             if (dev.Volume >= 0) castVolume = dev.Volume;
             // A message from the device marks the cast as no longer playing. It comes on another
-            // thread, so it is moved to the window with BeginInvoke.
-            dev.Message += m => { try { BeginInvoke(new Action(() => { castPlaying = false; SayStatus(m); RefreshState(); })); } catch (Exception) { } };
+            // thread, so it is moved to the window with BeginInvoke. One from a device no longer
+            // cast to is ignored.
+            dev.Message += m => { try { BeginInvoke(new Action(() => { if (casting != dev) return; castPlaying = false; SayStatus(m); RefreshState(); })); } catch (Exception) { } };
             SayStatus("Casting to " + dev.Name + "." + (s == null ? " Choose a station and press Enter." : ""));
             if (s != null) CastPlay(s);
             RefreshState();
@@ -1870,7 +1871,7 @@ namespace RadioGo
             var dev = casting;
             castStation = s;
             // The cast is shown as playing before the device answers. A failure below sets it back
-            // and says why.
+            // and says why, while this device is still the one cast to.
             castPlaying = true;
             RefreshState();
             Task.Run(() => dev.Play(s)).ContinueWith(t =>
@@ -1880,7 +1881,7 @@ namespace RadioGo
                     string why = t.Exception.GetBaseException().Message;
                     try
                     {
-                        BeginInvoke(new Action(() => { castPlaying = false; SayStatus("Could not cast: " + why); RefreshState(); }));
+                        BeginInvoke(new Action(() => { if (casting != dev) return; castPlaying = false; SayStatus("Could not cast: " + why); RefreshState(); }));
                     }
                     catch (Exception) { }
                 }

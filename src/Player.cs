@@ -292,9 +292,10 @@ namespace RadioGo
             }
             Bass.BASS_ChannelSlideAttribute(stream, Bass.BASS_ATTRIB_VOL, 0, ms);
             // The timer fires 200 ms after the slide ends. For example, ms = 1000 stops at 1200
-            // ms, when the volume is already 0.
+            // ms, when the volume is already 0. A station started meanwhile is left playing.
+            int gen = generation;
             Timer t = new Timer { Interval = ms + 200 };
-            t.Tick += (o, e) => { t.Stop(); t.Dispose(); Stop(false); if (done != null) done(); };
+            t.Tick += (o, e) => { t.Stop(); t.Dispose(); if (gen != generation) return; Stop(false); if (done != null) done(); };
             t.Start();
         }
 

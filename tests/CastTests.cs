@@ -1,4 +1,7 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using RadioGo;
 using Xunit;
 
@@ -56,6 +59,34 @@ namespace RadioGo.Tests
             string withBase = xml.Replace("device-1-0\"><device>", "device-1-0\"><URLBase>http://10.0.0.9:8080/</URLBase><device>");
             Assert.Equal("http://10.0.0.9:8080/ctl/av", Dlna.FromXml(withBase, "http://192.168.1.50:49152/x.xml").AvTransportUrl);
             Assert.Null(Dlna.FromXml(xml.Replace("AVTransport", "ContentDirectory"), "http://192.168.1.50:49152/x.xml"));
+
+            // A device inside the renderer, listed after its services, keeps its own control URLs.
+            string inner = xml.Replace("</serviceList></device>", "</serviceList><deviceList><device><deviceType>urn:schemas-upnp-org:device:Zone:1</deviceType><serviceList>" +
+                "<service><serviceType>urn:schemas-upnp-org:service:AVTransport:1</serviceType><controlURL>/zone/av</controlURL></service>" +
+                "<service><serviceType>urn:schemas-upnp-org:service:RenderingControl:1</serviceType><controlURL>/zone/rc</controlURL></service>" +
+                "</serviceList></device></deviceList></device>");
+            d = Dlna.FromXml(inner, "http://192.168.1.50:49152/desc/root.xml");
+            Assert.Equal("http://192.168.1.50:49152/ctl/av", d.AvTransportUrl);
+            Assert.Equal("http://192.168.1.50:49152/desc/rc", d.RenderingUrl);
+        }
+
+        [Fact]
+        public void AChromecastWhoseHandshakeFailedConnectsAgainOnTheNextCall()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int accepted = 0;
+            // Each connection is closed at once, so the TLS handshake fails.
+            new Thread(() =>
+            {
+                try { while (true) { var c = listener.AcceptTcpClient(); Interlocked.Increment(ref accepted); c.Close(); } }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            var cast = new Chromecast(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port) { Name = "Den" };
+            Assert.ThrowsAny<Exception>(() => cast.SetVolume(40));
+            Assert.ThrowsAny<Exception>(() => cast.SetVolume(40));
+            listener.Stop();
+            Assert.Equal(2, accepted);
         }
     }
 }
