@@ -794,7 +794,7 @@ namespace RadioGo
                     var kids = Catalog.CountryMenu(g);
                     // A country with no provinces or cities in the catalog opens straight onto its
                     // stations.
-                    return kids.Count > 0 ? (IList)kids : (IList)Catalog.Stations(g);
+                    return kids.Count > 0 ? kids : Catalog.Stations(g);
                 case GroupKind.Province:
                     return Catalog.ProvinceMenu(g);
                 default:
@@ -1923,8 +1923,7 @@ namespace RadioGo
             // with 5 favorites at index 0, stepping back gives ((0 - 1) % 5 + 5) % 5 = 4.
             int next = i < 0 ? (dir > 0 ? 0 : favorites.Count - 1)
                 : ((i + dir) % favorites.Count + favorites.Count) % favorites.Count;
-            var s = favorites[next];
-            PlayNamed(s);
+            PlayNamed(favorites[next]);
         }
 
         private void PlayNamed(Station s)
@@ -2074,10 +2073,7 @@ namespace RadioGo
                 case Voice.Kind.Favorite:
                     // Favorite numbers spoken are 1-based, so "favorite 1" is favorites[0].
                     if (cmd.Number >= 1 && cmd.Number <= favorites.Count)
-                    {
-                        var fs = favorites[cmd.Number - 1];
-                        PlayNamed(fs);
-                    }
+                        PlayNamed(favorites[cmd.Number - 1]);
                     else SayStatus(favorites.Count == 0 ? "You have no favorites yet." : "You have " + favorites.Count + (favorites.Count == 1 ? " favorite." : " favorites."));
                     break;
                 case Voice.Kind.Play:
