@@ -97,7 +97,7 @@ namespace RadioGo
             station = Add<ComboBox>("&Station to play:", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList });
             // The items are added in the same order as stations, so a combo index points at the
             // same station in both.
-            foreach (Station x in stations) { Station c0 = x.Copy(); c0.ShowCountry = false; station.Items.Add(c0); }
+            foreach (Station x in stations) { Station copy = x.Copy(); copy.ShowCountry = false; station.Items.Add(copy); }
             int which = stations.FindIndex(x => string.Equals(x.Url, s.AlarmUrl, StringComparison.OrdinalIgnoreCase));
             // When the saved URL is not found, which is -1 and the first station is picked. With
             // an empty list nothing is selected.
