@@ -1,7 +1,6 @@
 using System;
 using System.Device.Location;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace RadioGo
 {
