@@ -526,7 +526,7 @@ namespace RadioGo
                 return;
             }
             // Ctrl+Up and Ctrl+Down move a favorite up and down the list
-            if (list == favList && e.Modifiers == (Keys.Control))
+            if (list == favList && e.Modifiers == Keys.Control)
             {
                 if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down)
                 {
@@ -1351,7 +1351,7 @@ namespace RadioGo
 
             // The panel at the top, so someone watching the screen can see what is playing
             var now = player.Current;
-            nowName.Text = now != null && (player.Playing || player.Connecting) ? now.Name : (now != null ? now.Name : "Nothing playing");
+            nowName.Text = now != null ? now.Name : "Nothing playing";
             string where = now != null && now.Country.Length > 0 ? now.Country + "  ·  " : "";
             nowStatus.Text = now == null ? "Choose a station and press Enter" :
                 player.Connecting ? where + "Connecting..." :
